@@ -172,10 +172,7 @@ namespace edRemoteWindowProxy
 			};
 
 			_remoteProcess = Process.Start(startInfo);
-			while (!_remoteProcess.Responding)
-			{
-				Thread.Sleep(100);
-			}
+			_remoteProcess.WaitForInputIdle();
 		}
 
 		public void MinimizeRemoteWindow()
