@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.ServiceModel;
-using System.Threading;
 using System.Windows;
 using Microsoft.Win32;
 using edRemoteWindow;
@@ -99,7 +98,7 @@ namespace edRemoteWindowProxy
 				where n.LocalEndPoint.Port >= startingPort
 				select n.LocalEndPoint.Port);
 
-			//getting active tcp listners - WCF Service listening in Tcp
+			//getting active tcp listeners - WCF Service listening in Tcp
 			var endPoints = properties.GetActiveTcpListeners();
 			portArray.AddRange(from n in endPoints
 				where n.Port >= startingPort
@@ -168,7 +167,7 @@ namespace edRemoteWindowProxy
 
 			var startInfo = new ProcessStartInfo(exePath)
 			{
-				WindowStyle = ProcessWindowStyle.Hidden, Arguments = $"-p  {_port} -s {x} {y} {width} {height} -pid {pid}"
+				WindowStyle = ProcessWindowStyle.Hidden, Arguments = $"-p {_port} -s {x} {y} {width} {height} -pid {pid}"
 			};
 
 			_remoteProcess = Process.Start(startInfo);
